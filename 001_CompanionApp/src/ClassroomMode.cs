@@ -3,7 +3,6 @@
  * sign-in is used, tracks the connected client's IP from API events, and on shutdown sends close
  * telemetry with the session length and role.
  */
-using MCAPI;
 using System;
 
 namespace CompanionApp

@@ -143,8 +143,8 @@ namespace CompanionApp
     {
         #region Types
         /// <summary>
-        /// Values are fixed explicitly. Prefix has a case for each of these five, and any other
-        /// value cast into this enum makes Prefix throw.
+        /// Values are fixed explicitly. Prefix has a case for each of the first five; Relayer and
+        /// Sender, like any other value cast into this enum, make Prefix throw.
         /// </summary>
         public enum MessageType
         {
@@ -153,6 +153,8 @@ namespace CompanionApp
             Chat = 2,
             Me = 3,
             Title = 4,
+            Relayer = 5,
+            Sender = 6,
         }
         #endregion
 

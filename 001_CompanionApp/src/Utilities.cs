@@ -2,7 +2,6 @@
  * Static helpers used across the app: string truncation, a generic clamp, packing colours to and
  * from ARGB ints, repeating timers, and one shared TextParser.
  */
-using CompanionApp.Models;
 using System;
 using System.Timers;
 

@@ -2,7 +2,6 @@
  * Base for child controllers: Init stores the view and owning root controller, and UnInit clears
  * both; mModel is not assigned here.
  */
-using CompanionApp.Models;
 
 namespace CompanionApp
 {

@@ -90,7 +90,7 @@ namespace Win32
                     case TextParser.FontFormat.Bold:
                         text.Inlines.Add(new Bold(r));
                         break;
-                    case TextParser.FontFormat.Strikethrough:
+                    case TextParser.FontFormat.StrikeThrough:
                         r.TextDecorations = TextDecorations.Strikethrough;
                         text.Inlines.Add(r);
                         break;

@@ -15,19 +15,19 @@ namespace Win32
             IRootView ret = null;
             switch (viewType)
             {
-                case RootViewType.TestRoot:
+                case RootViewType.TestRootView:
                     ret = new TestRootView();
                     break;
-                case RootViewType.MapRoot:
+                case RootViewType.MapRootView:
                     ret = new MapRootView();
                     break;
-                case RootViewType.ServerListRoot:
+                case RootViewType.ServerListRootView:
                     ret = new ServerListRootView();
                     break;
-                case RootViewType.AuthenticationRoot:
+                case RootViewType.AuthenticationRootView:
                     ret = new AuthenticationRootView();
                     break;
-                case RootViewType.WSServerWait:
+                case RootViewType.WSServerWaitRootView:
                     ret = new WSServerWaitRootView();
                     break;
             }

@@ -1,0 +1,46 @@
+using System.Collections;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace CompanionApp.Tests
+{
+    public class SocketServerTests
+    {
+        [Fact]
+        public void AcceptsAllowedClientQueuesItsMessageAndClosesRefusedOne()
+        {
+            Queue messages = Queue.Synchronized(new Queue());
+            var server = new SocketServer();
+            server.Init(messages, action => action(), message => { });
+            server.RegisterShouldAccept(address => address == "127.0.0.1");
+            try
+            {
+                using (FakeGame allowed = FakeGame.Connect(server.BoundPort, "127.0.0.1"))
+                using (FakeGame refused = FakeGame.Connect(server.BoundPort, "127.0.0.2"))
+                {
+                    allowed.SendText("{\"hello\":1}").Wait();
+                    for (int i = 0; i < 250 && (messages.Count == 0 || !refused.Closed); i++)
+                    {
+                        Thread.Sleep(20);
+                    }
+                    Assert.Equal("{\"hello\":1}", Encoding.UTF8.GetString((byte[])messages.Dequeue()));
+                    Assert.True(refused.Closed);
+                    Assert.False(allowed.Closed);
+
+                    Assert.True(server.Broadcast("{\"to\":\"game\"}"));
+                    for (int i = 0; i < 250 && allowed.Received.IsEmpty; i++)
+                    {
+                        Thread.Sleep(20);
+                    }
+                    Assert.True(allowed.Received.TryDequeue(out var received));
+                    Assert.Equal("game", (string)received["to"]);
+                }
+            }
+            finally
+            {
+                server.UnInit();
+            }
+        }
+    }
+}

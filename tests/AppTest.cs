@@ -39,6 +39,8 @@ namespace CompanionApp.Tests
             catch (TimeoutException)
             {
             }
+            SharedConstants.ServiceUrl = "http://127.0.0.1:1";
+            SharedConstants.UseAdal = true;
             foreach (IDisposable disposable in Disposables)
             {
                 disposable.Dispose();

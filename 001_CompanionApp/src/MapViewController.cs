@@ -64,6 +64,9 @@ namespace CompanionApp
             };
             subscriber.OnPlayersChanged += UpdatePlayers;
             subscriber.OnPlayerTravelled += travelled => UpdatePlayers();
+
+            // The tracker asks for the loaded chunks only when it picks a host itself.
+            MCMessage.Send(new LoadedChunksRequest(MCDimension.Overworld), MCRequestPriority.Medium);
         }
 
         public override void UnInit()

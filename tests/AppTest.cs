@@ -23,9 +23,9 @@ namespace CompanionApp.Tests
             return app;
         }
 
-        protected FakeGame ConnectGame(string localAddress = "127.0.0.1")
+        protected FakeGame ConnectGame(Action<FakeGame> setup = null)
         {
-            FakeGame game = FakeGame.Connect(App.API.WebSocketPort, localAddress);
+            FakeGame game = FakeGame.Connect(App.API.WebSocketPort, "127.0.0.1", setup);
             Disposables.Add(game);
             return game;
         }

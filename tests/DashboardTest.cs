@@ -20,9 +20,15 @@ namespace CompanionApp.Tests
             StartApp(new ClassroomMode(Platform, new TestAuthenticator()));
             Platform.Run(() => Platform.Factory.Last<FakeTestRootView>().Wait());
 
-            Game = ConnectGame();
-            Game.Answers["geteduclientinfo"] = r => new { statusCode = 0, companionProtocolVersion = 4, clientuuid = "id-alex" };
-            Game.Answers["listd"] = r => new
+            Game = ConnectGame(AnswerAsTheGame);
+            Platform.WaitUntil(() => Platform.CurrentView is FakeDashboardView);
+            View = (FakeDashboardView)Platform.CurrentView;
+        }
+
+        private static void AnswerAsTheGame(FakeGame game)
+        {
+            game.Answers["geteduclientinfo"] = r => new { statusCode = 0, companionProtocolVersion = 4, clientuuid = "id-alex" };
+            game.Answers["listd"] = r => new
             {
                 statusCode = 0,
                 currentPlayerCount = 2,
@@ -38,7 +44,7 @@ namespace CompanionApp.Tests
                     },
                 }) + " *###",
             };
-            Game.Answers["querytarget @a"] = r => new
+            game.Answers["querytarget @a"] = r => new
             {
                 statusCode = 0,
                 details = JsonConvert.SerializeObject(new[]
@@ -47,10 +53,8 @@ namespace CompanionApp.Tests
                     new { uniqueId = "id-steve", yRot = 0f, position = new { x = -5f, y = 70f, z = 3f }, dimension = 1 },
                 }),
             };
-            Game.Answers["getchunks overworld"] = r => new { statusCode = 0, data = "[[0,0],[-1,0]]" };
-            Game.Answers["getchunkdata overworld"] = r => new { statusCode = 0, data = ChunkData(0x40, 0x336699) };
-            Platform.WaitUntil(() => Platform.CurrentView is FakeDashboardView);
-            View = (FakeDashboardView)Platform.CurrentView;
+            game.Answers["getchunks overworld"] = r => new { statusCode = 0, data = "[[0,0],[-1,0]]" };
+            game.Answers["getchunkdata overworld"] = r => new { statusCode = 0, data = ChunkData(0x40, 0x336699) };
         }
 
         /// <summary>

@@ -37,15 +37,19 @@ namespace CompanionApp.Tests
         public bool Closed { get; private set; }
         public bool Encrypted { get { return mDecrypt != null; } }
 
-        private FakeGame(TcpClient tcp, WebSocket socket)
+        private FakeGame(TcpClient tcp, WebSocket socket, Action<FakeGame> setup)
         {
             mTcp = tcp;
             mSocket = socket;
             Answers["enableencryption"] = AnswerKeyExchange;
+            setup?.Invoke(this);
             Task.Run(ReceiveLoop);
         }
 
-        public static FakeGame Connect(int port, string localAddress = "127.0.0.1")
+        /// <summary>
+        /// Connects and upgrades; setup runs before the first message is read.
+        /// </summary>
+        public static FakeGame Connect(int port, string localAddress = "127.0.0.1", Action<FakeGame> setup = null)
         {
             var tcp = new TcpClient(new IPEndPoint(IPAddress.Parse(localAddress), 0));
             tcp.Connect(IPAddress.Loopback, port);
@@ -67,7 +71,7 @@ namespace CompanionApp.Tests
             Assert.Contains("Sec-WebSocket-Accept: " + expected, answer.ToString());
 
             var socket = WebSocket.CreateFromStream(stream, new WebSocketCreationOptions() { IsServer = false, SubProtocol = "com.microsoft.minecraft.wsencrypt" });
-            return new FakeGame(tcp, socket);
+            return new FakeGame(tcp, socket, setup);
         }
 
         private async Task ReceiveLoop()

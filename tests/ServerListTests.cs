@@ -53,10 +53,12 @@ namespace CompanionApp.Tests
             }
             Assert.True(udp.ConnectRequests.TryPeek(out JObject request));
             int port = int.Parse(((string)request["endpoint"]).Split(':').Last());
-            FakeGame game = FakeGame.Connect(port, address);
+            FakeGame game = FakeGame.Connect(port, address, g =>
+            {
+                g.Answers["geteduclientinfo"] = r => new { statusCode = 0, companionProtocolVersion = clientProtocol, clientuuid = "host-1" };
+                g.Answers["geteduserverinfo"] = r => new { statusCode = 0, companionProtocolVersion = serverProtocol };
+            });
             Disposables.Add(game);
-            game.Answers["geteduclientinfo"] = r => new { statusCode = 0, companionProtocolVersion = clientProtocol, clientuuid = "host-1" };
-            game.Answers["geteduserverinfo"] = r => new { statusCode = 0, companionProtocolVersion = serverProtocol };
             return game;
         }
 

@@ -28,9 +28,7 @@ namespace CompanionApp.Tests
 
         private FakeGame ConnectGame(int protocol, string tenantId)
         {
-            FakeGame game = ConnectGame();
-            game.Answers["geteduclientinfo"] = r => new { statusCode = 0, companionProtocolVersion = protocol, tenantId, clientuuid = "host-7" };
-            return game;
+            return ConnectGame(game => game.Answers["geteduclientinfo"] = r => new { statusCode = 0, companionProtocolVersion = protocol, tenantId, clientuuid = "host-7" });
         }
 
         [Fact]

@@ -124,15 +124,18 @@ namespace Win32
 
         /// <summary>
         /// Overlay visibility follows the status. AppOutOfDate, ClientOutOfDate and ServerOutOfDate
-        /// show both the OK button and the update link. TimeOut, Unspecified and UserDisconnect
-        /// show OK only. Any other status shows the message with neither, so the overlay cannot be
-        /// dismissed until a later call shows OK.
+        /// show both the OK button and the update link. TimeOut, Unspecified, UserDisconnect,
+        /// FailedToRequest, Rejected and FailedGetInfo show OK only. Any other status shows the
+        /// message with neither, so the overlay cannot be dismissed until a later call shows OK.
         /// </summary>
         void IServerListView.ShowConnectProgress(ServerFinder.ConnectStatus status, string message)
         {
             Visibility okDisplay = Visibility.Hidden;
             switch (status)
             {
+                case ServerFinder.ConnectStatus.FailedToRequest:
+                case ServerFinder.ConnectStatus.Rejected:
+                case ServerFinder.ConnectStatus.FailedGetInfo:
                 case ServerFinder.ConnectStatus.TimeOut:
                 case ServerFinder.ConnectStatus.Unspecified:
                 case ServerFinder.ConnectStatus.UserDisconnect:

@@ -96,7 +96,7 @@ namespace CompanionApp
                     }
                 }
             }
-            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException || e is InvalidOperationException)
+            catch (Exception e)
             {
                 CompanionApp.Get().Platform.DebugLog("Service " + path + " failed: " + e.Message);
                 return null;

@@ -138,22 +138,26 @@ namespace CompanionApp
 
         private void OnSavedServerPong(ServerFinder.Server server)
         {
-            foreach (ServerListModel.ExternalServerStatus status in mListModel.ExternalServers.Where(s => s.Server.Hostname == server.Hostname))
+            UpdateSavedServer(server.Hostname, status =>
             {
                 status.Active = true;
                 status.Players = server.Players;
                 status.MaxPlayers = server.MaxPlayers;
                 status.NetworkName = server.Name;
                 status.AppVersion = server.AppVersion;
-                mServerListView?.UpdateExternalServer(status);
-            }
+            });
         }
 
         private void OnSavedServerSilent(string hostname)
         {
+            UpdateSavedServer(hostname, status => status.Active = false);
+        }
+
+        private void UpdateSavedServer(string hostname, Action<ServerListModel.ExternalServerStatus> update)
+        {
             foreach (ServerListModel.ExternalServerStatus status in mListModel.ExternalServers.Where(s => s.Server.Hostname == hostname))
             {
-                status.Active = false;
+                update(status);
                 mServerListView?.UpdateExternalServer(status);
             }
         }

@@ -14,6 +14,8 @@ namespace CompanionApp.Tests
             var server = new SocketServer();
             server.Init(messages, action => action(), message => { });
             server.RegisterShouldAccept(address => address == "127.0.0.1");
+            string closed = null;
+            server.OnClose = endpoint => closed = endpoint;
             try
             {
                 using (FakeGame allowed = FakeGame.Connect(server.BoundPort, "127.0.0.1"))
@@ -35,6 +37,14 @@ namespace CompanionApp.Tests
                     }
                     Assert.True(allowed.Received.TryDequeue(out var received));
                     Assert.Equal("game", (string)received["to"]);
+
+                    // A game that drops without a close frame is reported as closed too.
+                    allowed.Dispose();
+                    for (int i = 0; i < 250 && closed == null; i++)
+                    {
+                        Thread.Sleep(20);
+                    }
+                    Assert.StartsWith("127.0.0.1:", closed);
                 }
             }
             finally

@@ -186,6 +186,7 @@ namespace vtortola.WebSockets
         private readonly TcpClient mClient;
         private readonly System.Net.WebSockets.WebSocket mSocket;
         private volatile bool mReading;
+        private volatile bool mDropped;
 
         internal WebSocket(TcpClient client, System.Net.WebSockets.WebSocket socket)
         {
@@ -198,7 +199,7 @@ namespace vtortola.WebSockets
 
         public bool IsConnected
         {
-            get { return mSocket.State == System.Net.WebSockets.WebSocketState.Open; }
+            get { return !mDropped && mSocket.State == System.Net.WebSockets.WebSocketState.Open; }
         }
 
         public void WriteString(string text)
@@ -213,7 +214,8 @@ namespace vtortola.WebSockets
         }
 
         /// <summary>
-        /// Gives the next whole message, or null once the peer has closed (its close is answered).
+        /// Gives the next whole message, or null once the peer has closed (its close is answered)
+        /// or the connection has dropped.
         /// </summary>
         public async Task<WebSocketMessageReadStream> ReadMessageAsync(CancellationToken token)
         {
@@ -240,6 +242,11 @@ namespace vtortola.WebSockets
                         return new WebSocketMessageReadStream(message);
                     }
                 }
+            }
+            catch (Exception e) when (!(e is OperationCanceledException))
+            {
+                mDropped = true;
+                return null;
             }
             finally
             {

@@ -98,15 +98,20 @@ namespace CompanionApp
                 mQueue.RemoveAll(q => q.SendAfter <= now);
             }
 
-            foreach (QueuedRequest queued in due)
+            try
             {
-                if (queued.Callback == null || queued.Callback())
+                foreach (QueuedRequest queued in due)
                 {
-                    queued.Request.SendRequest();
+                    if (queued.Callback == null || queued.Callback())
+                    {
+                        queued.Request.SendRequest();
+                    }
                 }
             }
-
-            mUpdate?.UpdateComplete();
+            finally
+            {
+                mUpdate?.UpdateComplete();
+            }
         }
     }
 }

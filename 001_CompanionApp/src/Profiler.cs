@@ -13,7 +13,7 @@ namespace CompanionApp
     {
         private static readonly Profiler sSingleton = new Profiler();
 
-        public ConcurrentDictionary<string, TimeSpan> Totals { get; } = new ConcurrentDictionary<string, TimeSpan>();
+        private readonly ConcurrentDictionary<string, TimeSpan> mTotals = new ConcurrentDictionary<string, TimeSpan>();
 
         public static Profiler Singleton()
         {
@@ -30,7 +30,7 @@ namespace CompanionApp
 
         public void Add(string name, TimeSpan elapsed)
         {
-            Totals.AddOrUpdate(name, elapsed, (key, total) => total + elapsed);
+            mTotals.AddOrUpdate(name, elapsed, (key, total) => total + elapsed);
         }
     }
 

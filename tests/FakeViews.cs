@@ -69,11 +69,15 @@ namespace CompanionApp.Tests
         public Action<string> Select = (a) => { };
         public Action<ExternalServersFile.ExternalServer> Remove = (a) => { };
 
-        public void AddExternalServer(ServerListModel.ExternalServerStatus external) { External[external.Server.Hostname] = external; }
+        /// <summary>
+        /// Like the WPF list, a saved row takes the place of a LAN row of the same host, and a LAN
+        /// removal must name a LAN row (the WPF list removes every row of that host).
+        /// </summary>
+        public void AddExternalServer(ServerListModel.ExternalServerStatus external) { Lan.Remove(external.Server.Hostname); External[external.Server.Hostname] = external; }
         public void RemoveExternalServer(ServerListModel.ExternalServerStatus external) { External.Remove(external.Server.Hostname); }
         public void UpdateExternalServer(ServerListModel.ExternalServerStatus external) { External[external.Server.Hostname] = external; }
         public void AddServer(ServerFinder.Server server) { Lan.Add(server.Hostname, server); }
-        public void RemoveServer(ServerFinder.Server server) { Lan.Remove(server.Hostname); }
+        public void RemoveServer(ServerFinder.Server server) { if (!Lan.Remove(server.Hostname)) throw new InvalidOperationException("no LAN row " + server.Hostname); }
         public void UpdateServer(ServerFinder.Server server) { Lan[server.Hostname] = server; }
         public void RegisterOnServerSelect(Action<string> callback) { Select += callback; }
         public void RegisterOnRemoveExternalServerClick(Action<ExternalServersFile.ExternalServer> callback) { Remove += callback; }

@@ -89,6 +89,23 @@ namespace CompanionApp.Tests
         }
 
         [Fact]
+        public void LanServerThatIsSavedKeepsItsSavedRow()
+        {
+            FakeGameUdp game = GameUdp("127.0.0.1", SharedConstants.DiscoveryPort);
+            FakeServerListRootView root = StartServerList();
+            Platform.WaitUntil(() => root.List.Lan.ContainsKey("127.0.0.1"));
+
+            Assert.Equal(Flags.None, Platform.Run(() => root.Menu.Add("Mine", "127.0.0.1", SharedConstants.DiscoveryPort.ToString()).Flags));
+            Assert.Empty(root.List.Lan);
+            Platform.WaitUntil(() => root.List.External["127.0.0.1"].Active);
+
+            game.AnswerPings = false;
+            Platform.WaitUntil(() => !root.List.External["127.0.0.1"].Active);
+            Thread.Sleep(10000);
+            Platform.WaitUntil(() => root.List.External.ContainsKey("127.0.0.1") && root.List.Lan.Count == 0);
+        }
+
+        [Fact]
         public void AddChecksAndSavesAServerAndRemoveDeletesIt()
         {
             FakeServerListRootView root = StartServerList();

@@ -128,6 +128,7 @@ namespace CompanionApp.Tests
                 Assert.True(DateTime.UtcNow < end, "condition not met in time; log:\n" + string.Join("\n", Log));
                 Thread.Sleep(20);
             }
+            Assert.True(Errors.IsEmpty, "main thread failed: " + string.Join("\n", Errors));
         }
 
         public void DebugLog(string message) { Log.Enqueue(message); }

@@ -66,8 +66,9 @@ namespace CompanionApp
             mFinder = new ServerFinder()
             {
                 OnLanServerAdded = server => { mLanServers[server.Hostname] = server; mServerListView?.AddServer(server); },
-                OnLanServerUpdated = server => mServerListView?.UpdateServer(server),
-                OnLanServerRemoved = server => { mLanServers.Remove(server.Hostname); mServerListView?.RemoveServer(server); },
+                // A LAN host that has since been saved has its saved row instead.
+                OnLanServerUpdated = server => { if (mLanServers.ContainsKey(server.Hostname)) mServerListView?.UpdateServer(server); },
+                OnLanServerRemoved = server => { if (mLanServers.Remove(server.Hostname)) mServerListView?.RemoveServer(server); },
                 OnSavedServerPong = OnSavedServerPong,
                 OnSavedServerSilent = OnSavedServerSilent,
             };

@@ -74,8 +74,16 @@ namespace CompanionApp
                 ShowState(ConnectState.FailedToConfigureTports, Loc.wait_status_nothost);
                 return;
             }
-            mView?.SetWaitCommandText("/connect " + api.LookupWebsocketEndpoint());
+            mView?.SetWaitCommandText(WaitCommand());
             ShowState(ConnectState.WSServerWait, Loc.wait_status_notconnected);
+        }
+
+        /// <summary>
+        /// The game's own chat command for joining this app's WebSocket server.
+        /// </summary>
+        private static string WaitCommand()
+        {
+            return "/connect " + CompanionApp.Get().API.LookupWebsocketEndpoint();
         }
 
         private void ShowState(ConnectState state, string message)
@@ -144,7 +152,7 @@ namespace CompanionApp
             {
                 if (mView != null)
                 {
-                    mView.SetWaitCommandText("/connect " + CompanionApp.Get().API.LookupWebsocketEndpoint());
+                    mView.SetWaitCommandText(WaitCommand());
                 }
             }));
         }

@@ -70,14 +70,26 @@ namespace CompanionApp.Tests
         public Action<ExternalServersFile.ExternalServer> Remove = (a) => { };
 
         /// <summary>
-        /// Like the WPF list, a saved row takes the place of a LAN row of the same host, and a LAN
-        /// removal must name a LAN row (the WPF list removes every row of that host).
+        /// The hosts whose rows the WPF list keeps controls for: only its remove calls drop them.
         /// </summary>
-        public void AddExternalServer(ServerListModel.ExternalServerStatus external) { Lan.Remove(external.Server.Hostname); External[external.Server.Hostname] = external; }
-        public void RemoveExternalServer(ServerListModel.ExternalServerStatus external) { External.Remove(external.Server.Hostname); }
+        public HashSet<string> Controls = new HashSet<string>();
+
+        /// <summary>
+        /// Like the WPF list, a saved row takes the place of a LAN row of the same host, a LAN
+        /// removal must name a LAN row (the WPF list removes every row of that host), and a row
+        /// may not be added for a host whose controls are still kept.
+        /// </summary>
+        public void AddExternalServer(ServerListModel.ExternalServerStatus external)
+        {
+            if (Lan.Remove(external.Server.Hostname)) Controls.Remove(external.Server.Hostname);
+            AddControls(external.Server.Hostname);
+            External[external.Server.Hostname] = external;
+        }
+        public void RemoveExternalServer(ServerListModel.ExternalServerStatus external) { External.Remove(external.Server.Hostname); Controls.Remove(external.Server.Hostname); }
         public void UpdateExternalServer(ServerListModel.ExternalServerStatus external) { External[external.Server.Hostname] = external; }
-        public void AddServer(ServerFinder.Server server) { Lan.Add(server.Hostname, server); }
-        public void RemoveServer(ServerFinder.Server server) { if (!Lan.Remove(server.Hostname)) throw new InvalidOperationException("no LAN row " + server.Hostname); }
+        public void AddServer(ServerFinder.Server server) { AddControls(server.Hostname); Lan.Add(server.Hostname, server); }
+        public void RemoveServer(ServerFinder.Server server) { if (!Lan.Remove(server.Hostname)) throw new InvalidOperationException("no LAN row " + server.Hostname); Controls.Remove(server.Hostname); }
+        private void AddControls(string hostname) { if (!Controls.Add(hostname)) throw new InvalidOperationException("controls kept for " + hostname); }
         public void UpdateServer(ServerFinder.Server server) { Lan[server.Hostname] = server; }
         public void RegisterOnServerSelect(Action<string> callback) { Select += callback; }
         public void RegisterOnRemoveExternalServerClick(Action<ExternalServersFile.ExternalServer> callback) { Remove += callback; }

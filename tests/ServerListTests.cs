@@ -130,8 +130,9 @@ namespace CompanionApp.Tests
 
             Platform.Run(() => reopened.List.ClickRemove("127.0.0.3"));
             Assert.Equal("[]", JArray.Parse(File.ReadAllText(SavedFile)).ToString(Newtonsoft.Json.Formatting.None));
-            Platform.Run(() => CompanionApp.Get().ReplaceController(new ServerListRootController()));
-            Assert.Empty(Platform.Factory.Last<FakeServerListRootView>().List.External);
+            // The removed row's host can be added again.
+            Assert.Equal(Flags.None, Platform.Run(() => reopened.Menu.Add("Lab", "127.0.0.3", "19133").Flags));
+            Assert.True(reopened.List.External.ContainsKey("127.0.0.3"));
         }
 
         [Fact]

@@ -128,7 +128,11 @@ namespace CompanionApp
 
         private void OnRemoveExternalServer(ExternalServersFile.ExternalServer server)
         {
-            mListModel.ExternalServers.RemoveAll(s => s.Server.Hostname == server.Hostname);
+            foreach (ServerListModel.ExternalServerStatus status in mListModel.ExternalServers.Where(s => s.Server.Hostname == server.Hostname).ToList())
+            {
+                mListModel.ExternalServers.Remove(status);
+                mServerListView.RemoveExternalServer(status);
+            }
             SaveExternalServers();
         }
 

@@ -83,6 +83,9 @@ namespace CompanionApp.Tests
             var model = new MapModel();
             model.SetChunk(2, 3, Chunk(0));
             Assert.True(model.GetGridExtentsIsDirty());
+            // The first chunk gives no shift.
+            Assert.Equal(0, model.LowestX - model.LastLowestX);
+            Assert.Equal(0, model.LowestZ - model.LastLowestZ);
             model.ResetGridExtentsIsDirty();
             model.UpdateGridSize();
             Assert.False(model.GetGridSizeIsDirty());

@@ -5,7 +5,8 @@
  * column 0 is the lowest chunk X (row 0 the lowest Z). It only grows: when a chunk arrives outside
  * it, the grid size is dirty, AddGridColumns and AddGridRows say how much to add, and when the
  * lowest corner moved the extents are dirty too, so the view shifts its tiles by
- * LowestX - LastLowestX before UpdateGridSize records the new size.
+ * LowestX - LastLowestX before UpdateGridSize records the new size. The first chunk sets both the
+ * lowest and the last lowest corner, so it gives no shift.
  */
 using System.Collections.Generic;
 
@@ -71,8 +72,8 @@ namespace CompanionApp
             var pos = new WorldPos(chunkX, chunkZ);
             if (mChunks.Count == 0)
             {
-                LowestX = HighestX = chunkX;
-                LowestZ = HighestZ = chunkZ;
+                LastLowestX = LowestX = HighestX = chunkX;
+                LastLowestZ = LowestZ = HighestZ = chunkZ;
                 mExtentsDirty = true;
             }
             else

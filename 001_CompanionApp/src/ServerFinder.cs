@@ -262,12 +262,14 @@ namespace CompanionApp
             callback(ConnectStatus.Connecting);
             MCAPI api = CompanionApp.Get().API;
             string endpoint = api.LookupWebsocketEndpoint();
+            // The connect time limit covers the whole attempt, up to the game's info replies.
+            Task deadline = Task.Delay(sConnectTimeoutMilliseconds);
             Task.Run(async () =>
             {
-                ConnectStatus status = await AskToConnect(api, hostname, port, endpoint, roleGuid);
+                ConnectStatus status = await AskToConnect(api, hostname, port, endpoint, roleGuid, deadline);
                 if (status == ConnectStatus.Connected)
                 {
-                    CallOnMainThread(() => CheckConnectedGame(callback));
+                    CallOnMainThread(() => CheckConnectedGame(callback, deadline));
                 }
                 else
                 {
@@ -276,7 +278,7 @@ namespace CompanionApp
             });
         }
 
-        private static async Task<ConnectStatus> AskToConnect(MCAPI api, string hostname, int port, string endpoint, string roleGuid)
+        private static async Task<ConnectStatus> AskToConnect(MCAPI api, string hostname, int port, string endpoint, string roleGuid, Task deadline)
         {
             IPAddress address;
             try
@@ -324,7 +326,7 @@ namespace CompanionApp
                     }
                 }
 
-                if (await Task.WhenAny(connected.Task, Task.Delay(sConnectTimeoutMilliseconds)) != connected.Task)
+                if (await Task.WhenAny(connected.Task, deadline) != connected.Task)
                 {
                     return ConnectStatus.TimeOut;
                 }
@@ -347,9 +349,10 @@ namespace CompanionApp
 
         /// <summary>
         /// Runs on the main thread once the game has connected: encryption, then client and server
-        /// info, each protocol version checked against the one this app needs.
+        /// info, each protocol version checked against the one this app needs. A game that has not
+        /// answered them all by the deadline gives TimeOut.
         /// </summary>
-        private static void CheckConnectedGame(Action<ConnectStatus> callback)
+        private static void CheckConnectedGame(Action<ConnectStatus> callback, Task deadline)
         {
             CompanionApp app = CompanionApp.Get();
             var subscriber = new MCAPISubscriber(app.API, app.Platform.DebugLog);
@@ -363,6 +366,8 @@ namespace CompanionApp
                     callback(status);
                 }
             };
+
+            deadline.ContinueWith(t => CallOnMainThread(() => finish(ConnectStatus.TimeOut)));
 
             ClientInfoResponse clientInfo = null;
             subscriber.OnWebSocketClose += closed => finish(ConnectStatus.UserDisconnect);

@@ -330,7 +330,8 @@ namespace Win32
 
         /// <summary>
         /// The dialog defaults to No, and any answer other than Yes leaves the list unchanged. The
-        /// callback runs before the row leaves mList.
+        /// callback hands the server back through RemoveExternalServer, which takes the row and its
+        /// map entry out, so the Remove after it finds nothing.
         /// </summary>
         private void RemoveExternalServerItemSelected(object sender, RoutedEventArgs e)
         {

@@ -110,13 +110,14 @@ namespace CompanionApp
             {
                 ClientConnected?.Invoke(this, new ClientConnectedEventArgs(connectedIP));
             };
-            // On close, pending requests are dropped without any error callback. Encryption is
-            // switched off, so the next connection starts in plain text until keys are exchanged
-            // again.
+            // On close, pending requests and the closed link's unread payloads are dropped without
+            // any error callback. Encryption is switched off, so the next connection starts in
+            // plain text until keys are exchanged again.
             mServer.OnClose = closedIp =>
             {
                 OnWebSocketClose(closedIp);
                 mReqIDToInterpreter.Clear();
+                mMessages.Clear();
                 mEncryption.Disable();
             };
 

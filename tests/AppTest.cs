@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using CompanionApp;
 
 namespace CompanionApp.Tests
@@ -32,9 +33,13 @@ namespace CompanionApp.Tests
 
         public virtual void Dispose()
         {
+            // The next test starts only once this app's close has called back, its close
+            // telemetry sent.
+            var closed = new ManualResetEventSlim(App == null);
             try
             {
-                Platform.Run(() => App?.UnInit(() => { }));
+                Platform.Run(() => App?.UnInit(closed.Set));
+                closed.Wait(TimeSpan.FromSeconds(10));
             }
             catch (TimeoutException)
             {

@@ -178,8 +178,11 @@ namespace CompanionApp.Tests
                 Platform.WaitUntil(() => root.List.Progress.Count == shown + 2);
                 Assert.Equal(c.status, root.List.Progress.Last().Key);
                 Assert.Equal(c.text, root.List.Progress.Last().Value);
+                // The socket server restarts on a new port after the close; the next request
+                // names that port once it listens.
+                int started = Platform.Run(() => Platform.Log.Count(l => l.StartsWith("Socket server started")));
                 game.Close();
-                Thread.Sleep(300);
+                Platform.WaitUntil(() => Platform.Log.Count(l => l.StartsWith("Socket server started")) > started);
             }
             Assert.IsType<FakeServerListRootView>(Platform.CurrentView);
         }

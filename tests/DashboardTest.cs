@@ -25,7 +25,7 @@ namespace CompanionApp.Tests
             View = (FakeDashboardView)Platform.CurrentView;
         }
 
-        private static void AnswerAsTheGame(FakeGame game)
+        internal static void AnswerAsTheGame(FakeGame game)
         {
             game.Answers["geteduclientinfo"] = r => new { statusCode = 0, companionProtocolVersion = 4, clientuuid = "id-alex" };
             game.Answers["listd"] = r => new

@@ -70,6 +70,37 @@ namespace CompanionApp.Tests
         }
     }
 
+    public class ActivePlayersTrackerTests : AppTest
+    {
+        [Fact]
+        public void WithoutAHostTheFirstPlayerLeadsAndEachNewHostFiresTheCallback()
+        {
+            StartApp(new CompanionApp(Platform));
+            App.API.RegisterShouldAccept(address => true);
+            FakeGame game = ConnectGame(DashboardTest.AnswerAsTheGame);
+            int initialized = 0, queries = 0, leaves = 0;
+            var subscriber = Platform.Run(() => new MCAPISubscriber(App.API, Platform.DebugLog));
+            var tracker = Platform.Run(() => new ActivePlayersTracker(subscriber, null) { OnPlayersInitialized = () => initialized++ });
+            subscriber.OnPlayerQueryResponse += (response, request) => queries++;
+            subscriber.OnPlayerLeave += left => leaves++;
+
+            // Picking Alex sends a second query, whose reply must leave the callback armed.
+            Platform.WaitUntil(() => queries == 2);
+            Assert.Equal(1, initialized);
+            Assert.Equal("Alex", tracker.HostPlayer.Name);
+
+            game.SendEvent("PlayerLeave", new { PlayerId = "id-alex" }).Wait();
+            Platform.WaitUntil(() => initialized == 2);
+            Assert.Equal("Steve", tracker.HostPlayer.Name);
+
+            // With nobody left there is no host, and a later leave is still handled.
+            game.SendEvent("PlayerLeave", new { PlayerId = "id-steve" }).Wait();
+            game.SendEvent("PlayerLeave", new { PlayerId = "id-kai" }).Wait();
+            Platform.WaitUntil(() => leaves == 3);
+            Assert.Null(tracker.HostPlayer);
+        }
+    }
+
     public class MapModelTests
     {
         private static ChunkResponse Chunk(int height)

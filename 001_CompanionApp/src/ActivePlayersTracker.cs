@@ -325,9 +325,10 @@ namespace CompanionApp
 
 			if(HostPlayer != null)
 			{
-				// The callback fires at most once for each time it is armed.
+				// The callback fires at most once for each time it is armed; a later reply, with the
+				// callback already fired, keeps the cache for the next host.
 				OnPlayersInitialized?.Invoke();
-				OnPlayersInitializedCache = OnPlayersInitialized;
+				OnPlayersInitializedCache = OnPlayersInitialized ?? OnPlayersInitializedCache;
 				OnPlayersInitialized = null;
 			}
 		}
@@ -359,9 +360,9 @@ namespace CompanionApp
 			// the ID no longer resolves.
 			FillPlayerName(left.LeftPlayer);
 			RemovePlayer(left.LeftPlayer, true);
-			// If the host was the one who left, the first remaining key in dictionary enumeration
-			// order becomes host, or there is no host when nobody remains.
-			if(!IdToPlayer.TryGetValue(mHostId, out Player host))
+			// If the host was the one who left, or there was none, the first remaining key in
+			// dictionary enumeration order becomes host, or there is no host when nobody remains.
+			if(mHostId == null || !IdToPlayer.TryGetValue(mHostId, out Player host))
 			{
 				// host left, handle assigning new host
 				if(IdToPlayer.Count == 0)

@@ -58,6 +58,8 @@ namespace CompanionApp.Tests
             Platform.WaitUntil(() => joins.Count == 1);
             Assert.Equal("Alex", joins[0].JoinedPlayer.Name);
             Assert.Equal(0xff0000, joins[0].JoinedPlayer.Color);
+            Platform.Run(() => subscriber.UnInit());
+            Platform.WaitUntil(() => game.Received.Any(r => (string)r["header"]["messagePurpose"] == "unsubscribe" && (string)r["body"]["eventName"] == "PlayerJoin"));
 
             game.SendText("this is not json").Wait();
             game.WaitForCommand("closewebsocket");

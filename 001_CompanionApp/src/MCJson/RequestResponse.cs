@@ -156,12 +156,12 @@ namespace CompanionApp.MCJson
         {
             // Same shape as MCSubscribe, but with the unsubscribe purpose.
             header.messagePurpose = MCMessagePurpose.RequestUnsubscribe;
-            body.EventName = eventName;
+            body.eventName = eventName;
         }
 
         public class UnSubBody
         {
-            public string EventName;
+            public string eventName;
         }
     }
 

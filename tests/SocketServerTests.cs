@@ -20,6 +20,7 @@ namespace CompanionApp.Tests
             {
                 using (FakeGame allowed = FakeGame.Connect(server.BoundPort, "127.0.0.1"))
                 using (FakeGame refused = FakeGame.Connect(server.BoundPort, "127.0.0.2"))
+                using (FakeGame other = FakeGame.Connect(server.BoundPort, "127.0.0.1"))
                 {
                     allowed.SendText("{\"hello\":1}").Wait();
                     for (int i = 0; i < 250 && (messages.Count == 0 || !refused.Closed); i++)
@@ -38,13 +39,25 @@ namespace CompanionApp.Tests
                     Assert.True(allowed.Received.TryDequeue(out var received));
                     Assert.Equal("game", (string)received["to"]);
 
-                    // A game that drops without a close frame is reported as closed too.
+                    other.SendText("{\"hello\":2}").Wait();
+                    for (int i = 0; i < 250 && messages.Count == 0; i++)
+                    {
+                        Thread.Sleep(20);
+                    }
+
+                    // A game that drops without a close frame is reported as closed too. The
+                    // restart ends the other game's link, which leaves the list as well.
                     allowed.Dispose();
                     for (int i = 0; i < 250 && closed == null; i++)
                     {
                         Thread.Sleep(20);
                     }
                     Assert.StartsWith("127.0.0.1:", closed);
+                    for (int i = 0; i < 250 && server.HasConnections; i++)
+                    {
+                        Thread.Sleep(20);
+                    }
+                    Assert.False(server.HasConnections);
                 }
             }
             finally

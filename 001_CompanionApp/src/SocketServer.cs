@@ -132,6 +132,8 @@ public class SocketServer
 		mServer.Stop();
 		mCancellation.Cancel();
 		mAcceptingTask.Wait();
+		mCancellation.Dispose();
+		AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
 	}
 
 
@@ -211,31 +213,37 @@ public class SocketServer
 		// accepts and removals.
 		mSocketMutex.WaitOne();
 		bool retVal = false;
-		foreach(WebSocket sock in mSockets)
+		try
 		{
-			try
+			foreach(WebSocket sock in mSockets)
 			{
-				// A non-null string selects a text message; otherwise the byte array is sent as
-				// one binary message, which ends when the using block disposes its stream.
-				if(strPacket != null)
+				try
 				{
-					sock.WriteString(strPacket);
-				}
-				else
-				{
-					using( WebSocketMessageWriteStream msg = sock.CreateMessageWriter(WebSocketMessageType.Binary))
+					// A non-null string selects a text message; otherwise the byte array is sent as
+					// one binary message, which ends when the using block disposes its stream.
+					if(strPacket != null)
 					{
-						msg.Write(bytePacket, 0, bytePacket.Length);
+						sock.WriteString(strPacket);
 					}
+					else
+					{
+						using( WebSocketMessageWriteStream msg = sock.CreateMessageWriter(WebSocketMessageType.Binary))
+						{
+							msg.Write(bytePacket, 0, bytePacket.Length);
+						}
+					}
+					retVal = true;
 				}
-				retVal = true;
-			}
-			catch(WebSocketException e)
-			{
-				PostLog("Socket error: " + e.Message);
+				catch(WebSocketException e)
+				{
+					PostLog("Socket error: " + e.Message);
+				}
 			}
 		}
-		mSocketMutex.ReleaseMutex();
+		finally
+		{
+			mSocketMutex.ReleaseMutex();
+		}
 		return retVal;
 	}
 
@@ -324,8 +332,8 @@ public class SocketServer
 					}
 				}
 			}
-			// Removal and the close notification happen only when the peer has disconnected; a
-			// loop that ends through cancellation skips them.
+			// The close notification happens only when the peer has disconnected; a loop that ends
+			// through cancellation or an error skips it, and leaves the list in the finally below.
 			if (!ws.IsConnected)
 			{
 				ws.Close();
@@ -352,7 +360,10 @@ public class SocketServer
 		}
 		finally
 		{
-			// The socket is disposed on every exit path.
+			// The socket is removed from the list and disposed on every exit path.
+			mSocketMutex.WaitOne();
+			mSockets.Remove(ws);
+			mSocketMutex.ReleaseMutex();
 			ws.Dispose();
 		}
 	}

@@ -38,8 +38,8 @@ namespace CompanionApp
 		/// </summary>
 		public void UnInit()
 		{
-			// Change(-1, -1) disables the timer, and nulling it makes any tick already in flight
-			// return early.
+			// Change(-1, -1) disables the timer, and nulling it and the callback makes any tick
+			// already in flight return early.
 			mTimer.Change(-1, -1);
 			mTimer = null;
 			mCallback = null;
@@ -52,28 +52,29 @@ namespace CompanionApp
 		/// </summary>
 		public void UpdateComplete()
 		{
-			mInCallback = false;
+			Interlocked.Exchange(ref mInCallback, 0);
 		}
 
 		#region PRIVATE
 		private System.Action mCallback;
 		private Timer mTimer;
-		private bool mInCallback;
+		private int mInCallback;
 		private bool mFinishAsync;
 
 		private void OnTime(object unused)
 		{
 			// Skipped ticks are dropped; with finishAsync set and no call to UpdateComplete, no
-			// further run ever happens.
-			if (mTimer == null || mInCallback)
+			// further run ever happens. The callback is read once, so an UnInit on another thread
+			// cannot null it between the check and the call.
+			System.Action callback = mCallback;
+			if (mTimer == null || callback == null || Interlocked.Exchange(ref mInCallback, 1) == 1)
 			{
 				return;
 			}
 
 			// since we allow an update callback to continue async we need to be careful to not schedule the 
-			// callback more than one time at once
-			mInCallback = true;
-			mCallback();
+			// callback more than one time at once, so the flag is tested and set in one step above
+			callback();
 			if (!mFinishAsync)
 			{
 				UpdateComplete();

@@ -3,8 +3,8 @@
  * BeginADLogin always shows an interactive prompt, then stores the signed-in user's unique id and
  * the token expiry. RefreshADLogin reuses that stored user to get a token silently, so it depends
  * on an earlier successful BeginADLogin. Both methods report failure by logging the error and
- * calling the callback with empty tokens and false. Only service and HTTP exceptions are turned
- * into that failed callback.
+ * calling the callback with empty tokens and false. Sign-in exceptions, a cancelled prompt or a
+ * failed silent refresh among them, and HTTP exceptions are turned into that failed callback.
  */
 using System;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
@@ -34,7 +34,7 @@ namespace Win32
                 mExpiration = result.ExpiresOn.LocalDateTime;
                 callback(result.IdToken, result.AccessToken, true);
             }
-            catch (AdalServiceException ex)
+            catch (AdalException ex)
             {
                 CompanionApp.CompanionApp.Get().Platform.DebugLog(ex.Message);
                 callback("", "", false);
@@ -56,7 +56,7 @@ namespace Win32
                 mExpiration = result.ExpiresOn.LocalDateTime;
                 callback(result.IdToken, result.AccessToken, true);
             }
-            catch (AdalServiceException ex)
+            catch (AdalException ex)
             {
                 CompanionApp.CompanionApp.Get().Platform.DebugLog(ex.Message);
                 callback("", "", false);

@@ -144,7 +144,8 @@ namespace Win32
         /// </summary>
         public static void ColorPlayerIcon(Image icon, System.Windows.Media.Color color)
         {
-            BitmapFrame bitmapFrame = BitmapDecoder.Create(Application.GetResourceStream(new Uri(BaseUriHelper.GetBaseUri(Application.Current.MainWindow), $"../{playerMapIconDirectory}")).Stream, BitmapCreateOptions.None, BitmapCacheOption.Default).Frames[0];
+            Stream iconStream = Application.GetResourceStream(new Uri(BaseUriHelper.GetBaseUri(Application.Current.MainWindow), $"../{playerMapIconDirectory}")).Stream;
+            BitmapFrame bitmapFrame = BitmapDecoder.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.Default).Frames[0];
             byte[] pixels = new byte[bitmapFrame.PixelWidth * bitmapFrame.PixelHeight * 4];
             bitmapFrame.CopyPixels(pixels, bitmapFrame.PixelWidth * 4, 0);
             for (int i = 0; i < (pixels.Length / 4); i++)
@@ -165,6 +166,7 @@ namespace Win32
             WriteableBitmap writeableBitmap = new WriteableBitmap(bitmapFrame.PixelWidth, bitmapFrame.PixelHeight, bitmapFrame.DpiX, bitmapFrame.DpiY, PixelFormats.Bgra32, (BitmapPalette)null);
             writeableBitmap.WritePixels(new Int32Rect(0, 0, bitmapFrame.PixelWidth, bitmapFrame.PixelHeight), pixels, bitmapFrame.PixelWidth * 4, 0);
             icon.Source = writeableBitmap;
+            iconStream.Dispose();
         }
 
 
@@ -249,11 +251,13 @@ namespace Win32
 
         /// <summary>
         /// Children.Clear removes tiles and markers but leaves the column and row definitions. The
-        /// marker containers are added back so players stay on the map.
+        /// marker containers are added back so players stay on the map, and the tile cache is
+        /// emptied so a later update places new tiles.
         /// </summary>
         void IMapView.ResetMap()
         {
             parentGrid.Children.Clear();
+            mChunkImages.Clear();
             foreach (KeyValuePair<string, CursorObject> player in mPlayerControls)
             {
                 parentGrid.Children.Add(player.Value.mParent);

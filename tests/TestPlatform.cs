@@ -25,7 +25,7 @@ namespace CompanionApp.Tests
     {
         /// <summary>
         /// Points the application data folder at a temporary one before anything reads it, and
-        /// every outside address the program knows at this machine.
+        /// every outside address the program knows at this machine; raises the pool's floor.
         /// </summary>
         [ModuleInitializer]
         public static void Init()
@@ -33,6 +33,9 @@ namespace CompanionApp.Tests
             string config = Path.Combine(Path.GetTempPath(), "companion-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(config);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            // The tests block pool threads while they wait; with a pool floor of one thread a
+            // core, a two-core machine would hold the program's timers back for a second at a time.
+            ThreadPool.SetMinThreads(8, 8);
             SharedConstants.ServiceUrl = "http://127.0.0.1:1";
             SharedConstants.DiscoveryAddress = "127.0.0.1";
             SharedConstants.DiscoveryPort = FreeUdpPort();

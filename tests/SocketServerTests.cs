@@ -46,14 +46,15 @@ namespace CompanionApp.Tests
                     }
 
                     // A game that drops without a close frame is reported as closed too. The
-                    // restart ends the other game's link, which leaves the list as well.
+                    // restart, on a new port, ends the other game's link, which leaves the list too.
+                    int port = server.BoundPort;
                     allowed.Dispose();
                     for (int i = 0; i < 250 && closed == null; i++)
                     {
                         Thread.Sleep(20);
                     }
                     Assert.StartsWith("127.0.0.1:", closed);
-                    for (int i = 0; i < 250 && server.HasConnections; i++)
+                    for (int i = 0; i < 250 && (server.HasConnections || server.BoundPort == port); i++)
                     {
                         Thread.Sleep(20);
                     }

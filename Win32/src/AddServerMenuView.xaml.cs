@@ -63,8 +63,8 @@ namespace Win32
 
         void AddServerButtonClick(object sender, RoutedEventArgs e)
         {
-            var RESULT = mAddServerClickCallback.Invoke(mNameTextBox.Text, mIpTextBox.Text, mPortTextBox.Text);
-            switch (RESULT.Flags)
+            var result = mAddServerClickCallback.Invoke(mNameTextBox.Text, mIpTextBox.Text, mPortTextBox.Text);
+            switch (result.Flags)
             {
                 // A status with no flags counts as success and leaves the form the same way the
                 // back button does.
@@ -76,7 +76,7 @@ namespace Win32
                     // The inputs stay disabled until AddServerStatusExitClick re-enables them, so
                     // only one failure message is pending at a time.
                     mAddServerButton.IsEnabled = mIpTextBox.IsEnabled = mNameTextBox.IsEnabled = mPortTextBox.IsEnabled = false;
-                    mAddServerStatusText.Text = RESULT.Message;
+                    mAddServerStatusText.Text = result.Message;
                     break;
             }
         }

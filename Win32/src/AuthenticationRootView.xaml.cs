@@ -16,7 +16,7 @@ namespace Win32
     /// <summary>
     /// Interaction logic for AuthenticationRootView.xaml
     /// </summary>
-    public partial class AuthenticationRootView : Page, IComponentConnector, IAuthenticationRootView
+    public partial class AuthenticationRootView : Page, IAuthenticationRootView
     {
         public AuthenticationRootView()
         {
@@ -28,7 +28,7 @@ namespace Win32
         void IAuthenticationRootView.RegisterLoginButton(Action callback)
         {
             // Callbacks are combined, so registering twice runs both on each click.
-            mLoginButton += callback;
+            mOnLoginButton += callback;
         }
 
         void IAuthenticationRootView.ShowStatus(CompanionApp.AuthenticationViewController.LoginStatus status, string message)
@@ -50,13 +50,13 @@ namespace Win32
 
         private void LoginButtonClick(object sender, RoutedEventArgs e)
         {
-            mLoginButton();
+            mOnLoginButton();
         }
 
         /// <summary>
         /// Starts as an empty delegate, so a click before any registration does nothing instead of
         /// hitting a null delegate.
         /// </summary>
-        private Action mLoginButton = () => {};
+        private Action mOnLoginButton = () => {};
     }
 }

@@ -13,7 +13,7 @@ using CompanionApp;
 
 namespace Win32
 {
-    public partial class ClockView : System.Windows.Controls.UserControl, IComponentConnector, IClockView
+    public partial class ClockView : System.Windows.Controls.UserControl, IClockView
     {
         public ClockView()
         {

@@ -12,7 +12,7 @@ namespace Win32
     /// <summary>
     /// Interaction logic for HamburgerMenuButtonView.xaml
     /// </summary>
-    public partial class HamburgerMenuButtonView : UserControl, IComponentConnector, CompanionApp.IHamburgerButtonView
+    public partial class HamburgerMenuButtonView : UserControl, CompanionApp.IHamburgerButtonView
     {
         public HamburgerMenuButtonView()
         {

@@ -18,12 +18,12 @@ namespace Win32
 
         void IMapCoordinatesView.Set(float x, float y, float z)
         {
-            MapCoordinates.Content = (object)new Vector3D((double)x, (double)y, (double)z);
+            MapCoordinates.Content = new Vector3D(x, y, z);
         }
 
         void IMapCoordinatesView.Clear()
         {
-            MapCoordinates.Content = (object)"X,Y,Z";
+            MapCoordinates.Content = "X,Y,Z";
         }
 
     }

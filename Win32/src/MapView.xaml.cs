@@ -105,7 +105,7 @@ namespace Win32
         private string mFollowPlayerID = "";
         private readonly string mContextTeleportAllLabel = CompanionApp.Properties.Loc.context_map_teleportall;
         /// <summary>
-        /// OnContextMenuButonClick compares the clicked button name against these two names.
+        /// OnContextMenuButtonClick compares the clicked button name against these two names.
         /// </summary>
         private const string mContextTeleportAllName = "TeleportAll";
         private const string mContextFollowPlayerName = "FollowPlayer";
@@ -127,9 +127,9 @@ namespace Win32
             RenderOptions.SetBitmapScalingMode(cursorImage, BitmapScalingMode.NearestNeighbor);
             TransformGroup transformGroup = new TransformGroup();
             transformGroup.Children.Add(new ScaleTransform());
-            transformGroup.Children.Add((Transform)new RotateTransform());
-            transformGroup.Children.Add((Transform)new TranslateTransform());
-            cursorImage.RenderTransform = (Transform)transformGroup;
+            transformGroup.Children.Add(new RotateTransform());
+            transformGroup.Children.Add(new TranslateTransform());
+            cursorImage.RenderTransform = transformGroup;
             Panel.SetZIndex(cursorImage, 1);
             Grid.SetColumn(cursorImage, 0);
             Grid.SetRow(cursorImage, 1);
@@ -163,7 +163,7 @@ namespace Win32
                     pixels[(i * 4) + 0] = (byte)(pixels[(i * 4) + 0] * (color.B / 255f));
                 }
             }
-            WriteableBitmap writeableBitmap = new WriteableBitmap(bitmapFrame.PixelWidth, bitmapFrame.PixelHeight, bitmapFrame.DpiX, bitmapFrame.DpiY, PixelFormats.Bgra32, (BitmapPalette)null);
+            WriteableBitmap writeableBitmap = new WriteableBitmap(bitmapFrame.PixelWidth, bitmapFrame.PixelHeight, bitmapFrame.DpiX, bitmapFrame.DpiY, PixelFormats.Bgra32, null);
             writeableBitmap.WritePixels(new Int32Rect(0, 0, bitmapFrame.PixelWidth, bitmapFrame.PixelHeight), pixels, bitmapFrame.PixelWidth * 4, 0);
             icon.Source = writeableBitmap;
             iconStream.Dispose();
@@ -193,7 +193,7 @@ namespace Win32
 
             mContextMenu.Show(false);
             mContextMenu.RegisterButton(mContextTeleportAllName, "", mContextTeleportAllLabel, null);
-            mContextMenu.RegisterOnButtonClick(OnContextMenuButonClick);
+            mContextMenu.RegisterOnButtonClick(OnContextMenuButtonClick);
             // When the menu closes, coordinates are recomputed at the current mouse position,
             // because they were frozen while the menu was open.
             mContextMenu.RegisterOnContextClose(() => { UpdateMouseCoords(Mouse.GetPosition(parentGrid), false, false); });
@@ -234,17 +234,16 @@ namespace Win32
                 ResizeGrid();
                 foreach (MapModel.ChunkData c in dirtyChunks)
                 {
-                    MapModel.ChunkData d = c;
                     // A tile's cell is its chunk coordinate minus the lowest chunk coordinate. For
                     // example, chunk X 2 with LowestX −3 goes to column 5.
-                    int num1 = d.Pos.X - mModel.LowestX;
-                    int num2 = d.Pos.Z - mModel.LowestZ;
-                    Image image = (Image)null;
+                    int column = c.Pos.X - mModel.LowestX;
+                    int row = c.Pos.Z - mModel.LowestZ;
+                    Image image = null;
                     if (!mChunkImages.TryGetValue(c.Pos, out image))
                     {
-                        image = AddNewChunkImage(num1, num2, c.Pos);
+                        image = AddNewChunkImage(column, row, c.Pos);
                     }
-                    image.Source = PopulateColorArray(mModel.getColorsAsInts(d));
+                    image.Source = PopulateColorArray(mModel.getColorsAsInts(c));
                 }
             }
         }
@@ -301,7 +300,7 @@ namespace Win32
 
         private Action mTeleportAll = () => { };
 
-        private void OnContextMenuButonClick(string clickedOn, object sender)
+        private void OnContextMenuButtonClick(string clickedOn, object sender)
         {
             if (clickedOn == mContextTeleportAllName)
             {
@@ -503,14 +502,14 @@ namespace Win32
             for (int i = 0; i < columns; i++)
             {
                 ColumnDefinition columnDefinition = new ColumnDefinition();
-                columnDefinition.Width = new GridLength((double)width);
+                columnDefinition.Width = new GridLength(width);
                 grid.ColumnDefinitions.Add(columnDefinition);
             }
 
             for (int j = 0; j < rows; j++)
             {
                 RowDefinition rowDefinition = new RowDefinition();
-                rowDefinition.Height = new GridLength((double)height);
+                rowDefinition.Height = new GridLength(height);
                 grid.RowDefinitions.Add(rowDefinition);
             }
         }
@@ -525,8 +524,8 @@ namespace Win32
             Grid.SetRow(image, y);
             // A new tile starts transparent and fades to full opacity over one second.
             image.Opacity = 0.0f;
-            DoubleAnimation doubleAnimation = new DoubleAnimation(1f, (Duration)TimeSpan.FromSeconds(1.0f));
-            image.BeginAnimation(UIElement.OpacityProperty, (AnimationTimeline)doubleAnimation);
+            DoubleAnimation doubleAnimation = new DoubleAnimation(1f, TimeSpan.FromSeconds(1.0f));
+            image.BeginAnimation(UIElement.OpacityProperty, doubleAnimation);
             parentGrid.Children.Add(image);
             // Dictionary.Add throws on a duplicate position, so callers check mChunkImages first.
             mChunkImages.Add(pos, image);
@@ -592,14 +591,14 @@ namespace Win32
             grid.Children.Add(icon);
 
             TransformGroup transformGroup = new TransformGroup();
-            transformGroup.Children.Add((Transform)new RotateTransform());
+            transformGroup.Children.Add(new RotateTransform());
             ScaleTransform scaleTransform = new ScaleTransform();
             transformGroup.Children.Add(scaleTransform);
-            transformGroup.Children.Add((Transform)new TranslateTransform());
-            grid.RenderTransform = (Transform)transformGroup;
+            transformGroup.Children.Add(new TranslateTransform());
+            grid.RenderTransform = transformGroup;
 
             scaleTransform.CenterX = (grid.RenderSize.Width / 2);
-            scaleTransform.CenterY = ((double)icon.RenderSize.Height / 2);
+            scaleTransform.CenterY = (icon.RenderSize.Height / 2);
             scaleTransform.ScaleX = 0.1d;
             scaleTransform.ScaleY = 0.1d;
 
@@ -621,15 +620,15 @@ namespace Win32
             // A Canvas does not size itself to its children, so its size is bound to the text's
             // actual size. This lets the centered canvas take up the label's real width and center
             // it above the icon.
-            Binding binding1 = new Binding("ActualWidth");
-            binding1.Source = (object)textBlock;
-            Binding binding2 = new Binding("ActualHeight");
-            binding2.Source = (object)textBlock;
-            BindingOperations.SetBinding((DependencyObject)canvas, FrameworkElement.WidthProperty, (BindingBase)binding1);
-            BindingOperations.SetBinding((DependencyObject)canvas, FrameworkElement.HeightProperty, (BindingBase)binding2);
+            Binding widthBinding = new Binding("ActualWidth");
+            widthBinding.Source = textBlock;
+            Binding heightBinding = new Binding("ActualHeight");
+            heightBinding.Source = textBlock;
+            BindingOperations.SetBinding(canvas, FrameworkElement.WidthProperty, widthBinding);
+            BindingOperations.SetBinding(canvas, FrameworkElement.HeightProperty, heightBinding);
             textBlock.Text = player.Name;
             textBlock.Background = mSemiTransparentBlack;
-            textBlock.Foreground = (Brush)new System.Windows.Media.SolidColorBrush(color);
+            textBlock.Foreground = new System.Windows.Media.SolidColorBrush(color);
             textBlock.FontWeight = FontWeights.Bold;
             // The large font is shrunk along with the whole marker by its scale transform.
             textBlock.FontSize = 150;
@@ -658,7 +657,7 @@ namespace Win32
         {
             int mapWidth = mModel.MapWidth;
             int mapHeight = mModel.MapHeight;
-            WriteableBitmap writeableBitmap = new WriteableBitmap(mapWidth, mapHeight, mapWidth, mapHeight, PixelFormats.Bgra32, (BitmapPalette)null);
+            WriteableBitmap writeableBitmap = new WriteableBitmap(mapWidth, mapHeight, mapWidth, mapHeight, PixelFormats.Bgra32, null);
             writeableBitmap.WritePixels(_rect, Map, _stride, 0);
             return writeableBitmap;
         }
@@ -667,7 +666,7 @@ namespace Win32
         {
             int mapWidth = mModel.MapWidth;
             int mapHeight = mModel.MapHeight;
-            mMapImage = new WriteableBitmap(mapWidth, mapHeight, mapWidth, mapHeight, PixelFormats.Bgra32, (BitmapPalette)null);
+            mMapImage = new WriteableBitmap(mapWidth, mapHeight, mapWidth, mapHeight, PixelFormats.Bgra32, null);
             _rect = new Int32Rect(0, 0, mMapImage.PixelWidth, mMapImage.PixelHeight);
             // Bgra32 has 32 bits per pixel, so (32 + 7) / 8 = 4 bytes. A width of 16 gives a
             // stride of 64.
@@ -759,10 +758,10 @@ namespace Win32
             {
                 // Only PlayerRosterDrag payloads trigger the callback. A COMException while
                 // reading the data is swallowed, so the drop does nothing.
-                PlayerRosterDrag roseterDropData = e.Data.GetData(typeof(PlayerRosterDrag)) as PlayerRosterDrag;
-                if (roseterDropData != null)
+                PlayerRosterDrag rosterDropData = e.Data.GetData(typeof(PlayerRosterDrag)) as PlayerRosterDrag;
+                if (rosterDropData != null)
                 {
-                    mOnRosterDrop(roseterDropData.PlayerID);
+                    mOnRosterDrop(rosterDropData.PlayerID);
                 }
             }
             catch(System.Runtime.InteropServices.COMException)

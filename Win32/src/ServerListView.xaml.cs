@@ -72,7 +72,7 @@ namespace Win32
             {
                 PlayerCount.Content = CreatePlayerCountString(playerCount, maxPlayerCount);
                 NetworkName.Content = messageOfTheDay;
-                ActiveBlip.Source = CreateServerStatusBlipBitapImage(active);
+                ActiveBlip.Source = CreateServerStatusBlipBitmapImage(active);
             }
         }
 
@@ -274,7 +274,7 @@ namespace Win32
             return grid;
         }
 
-        static BitmapImage CreateServerStatusBlipBitapImage(bool active)
+        static BitmapImage CreateServerStatusBlipBitmapImage(bool active)
         {
             Uri iconUri;
             if(active)
@@ -290,7 +290,7 @@ namespace Win32
         private Image CreateServerStatusDotImage(bool active)
         {
             Image dot = new Image();
-            dot.Source = CreateServerStatusBlipBitapImage(active);
+            dot.Source = CreateServerStatusBlipBitmapImage(active);
             RenderOptions.SetBitmapScalingMode(dot, BitmapScalingMode.NearestNeighbor);
             dot.Margin = new Thickness(10);
             dot.Width = dot.Height = 15;
@@ -390,7 +390,7 @@ namespace Win32
             // Any row already keyed by this hostname, LAN or external, is removed first. The new
             // grid is not in mList yet, so it survives, and the following Add cannot hit a
             // duplicate key.
-            if(UpdateableControlsMap.TryGetValue(server.Server.Hostname, out UpdateableControls _controls))
+            if(UpdateableControlsMap.TryGetValue(server.Server.Hostname, out _))
                 RemoveServer(server.Server.Hostname);
             UpdateableControlsMap.Add(server.Server.Hostname, controls);
 

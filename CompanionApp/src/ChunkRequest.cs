@@ -23,7 +23,7 @@ namespace CompanionApp
             dimension = DimensionToString.Convert(dim);
         }
 
-        public ChunkRequest(int chunkX_, int chunkZ_, int height_ = 255, MCDimension dimension_ = MCDimension.Overworld)
+        public ChunkRequest(int chunkX_, int chunkZ_, int height_ = MCLevelInfo.MaxHeight, MCDimension dimension_ = MCDimension.Overworld)
         {
             chunkX = chunkX_;
             chunkZ = chunkZ_;

@@ -3,9 +3,9 @@
  * on the platform's logger and main-thread dispatcher, wraps it in one MCAPISubscriber that is
  * shared with MCRequestHandler, and hooks encryption and socket-close handling; every other member
  * assumes Init has run. Only the top screen on the stack is initialised at any time. Encryption is
- * a two-step key exchange: EnableEncryption starts it and sends the salt and IV, and the reply
- * handler either finishes it or closes the link. The static Get/Set pair holds one process-wide
- * instance that the host must assign.
+ * a two-step key exchange: EnableEncryption starts it and sends the public key and salt, and the
+ * reply handler either finishes it or closes the link. The static Get/Set pair holds one
+ * process-wide instance that the host must assign.
  */
 using System;
 using System.Net.Http;
@@ -188,13 +188,13 @@ namespace CompanionApp
         {
             mEnableEncryptionCallback = onComplete;
 
+            String publicKey;
             String salt;
-            String iv;
-            // BeginKeyExchange produces the salt and IV sent in the request; the same salt is read
-            // back from the request object handed to OnEncryptionEnabled.
-            API.BeginKeyExchange(out salt, out iv);
+            // BeginKeyExchange produces the public key and salt sent in the request; the same salt
+            // is read back from the request object handed to OnEncryptionEnabled.
+            API.BeginKeyExchange(out publicKey, out salt);
 
-            MCMessage.Send(new EnableEncryptionRequest(salt, iv), MCRequestPriority.High);
+            MCMessage.Send(new EnableEncryptionRequest(publicKey, salt), MCRequestPriority.High);
         }
         #endregion
 

@@ -74,16 +74,16 @@ namespace CompanionApp
         {
             get
             {
-                string responseText = mToExecute;
-                responseText = responseText.Trim();
-                if (responseText.IndexOf(' ') >= 0)
+                string commandText = mToExecute;
+                commandText = commandText.Trim();
+                if (commandText.IndexOf(' ') >= 0)
                 {
                     // Removes from the first space to the end; Length minus that index is exactly
                     // the count of characters left.
-                    responseText = responseText.Remove(responseText.IndexOf(' '), responseText.Length - responseText.IndexOf(' '));
+                    commandText = commandText.Remove(commandText.IndexOf(' '), commandText.Length - commandText.IndexOf(' '));
                 }
 
-                return responseText;
+                return commandText;
             }
         }
 

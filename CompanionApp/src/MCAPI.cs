@@ -355,7 +355,7 @@ namespace CompanionApp
         /// </summary>
         private void UpdateMessages()
         {
-            using (var DBG_PB = new ProfileBlock("Process Messages"))
+            using (new ProfileBlock("Process Messages"))
             {
                 while (true)
                 {
@@ -414,8 +414,7 @@ namespace CompanionApp
             if (!SendText(request.Serialize()))
             {
                 // Can't send back to caller synchronously, so invoke the callback with the request
-                Interpreter n;
-                mReqIDToInterpreter.TryRemove(request.header.requestId, out n);
+                mReqIDToInterpreter.TryRemove(request.header.requestId, out _);
 
                 Action errorCallback = () =>
                 {
@@ -647,8 +646,7 @@ namespace CompanionApp
             // succeeded or failed.
             if (found != null)
             {
-                Interpreter garbage;
-                mReqIDToInterpreter.TryRemove(res.header.requestId, out garbage);
+                mReqIDToInterpreter.TryRemove(res.header.requestId, out _);
             }
 
             // A non-zero status is logged. If the request was known, OnMessageError is queued with

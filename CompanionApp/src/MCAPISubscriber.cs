@@ -77,7 +77,7 @@ namespace CompanionApp
         /// Relays the API's per-message error callback; CompanionApp adds its encryption-failure
         /// handler here.
         /// </summary>
-        public MCAPI.MCMessageErrorCallback OnMessageError = new MCAPI.MCMessageErrorCallback((errorCode, errorMsg) => { });
+        public MCAPI.MCMessageErrorCallback OnMessageError = new MCAPI.MCMessageErrorCallback((request, error) => { });
         public Action<string> OnWebSocketClose { get; set; } = new Action<string>((a) => { });
 
 
@@ -286,11 +286,11 @@ namespace CompanionApp
             OnBaseMessage(response, request);
         }
 
-        private void OnBaseMessageError(MCMessage errorCode, MCAPI.MessageError errorMsg)
+        private void OnBaseMessageError(MCMessage request, MCAPI.MessageError error)
         {
             // Forwards the failed message and its error unchanged to whatever handlers
             // OnMessageError holds at the time of the call.
-            OnMessageError(errorCode, errorMsg);
+            OnMessageError(request, error);
         }
 
         private void OnWebSocketClosed(string closedIp)

@@ -496,10 +496,10 @@ namespace CompanionApp.MCJson
             // so that later back references can reuse it.
             Dictionary<int, UInt64> l_rgUnpackedSegments = new Dictionary<int, UInt64>();
 
-            foreach (string l_rgCopySegment in l_rgSegments)
+            foreach (string l_szSegment in l_rgSegments)
             {
                 // A segment may carry a run count after a '*'.
-                string[] l_rgSubSegments = l_rgCopySegment.Split('*');
+                string[] l_rgSubSegments = l_szSegment.Split('*');
                 string l_szBase64Segment = l_rgSubSegments[0];
                 int l_nRun = 0;
                 // Only a segment with exactly one '*' carries a run. A run of n writes n + 1

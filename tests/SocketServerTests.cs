@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Text;
 using System.Threading;
@@ -7,6 +8,14 @@ namespace CompanionApp.Tests
 {
     public class SocketServerTests
     {
+        private static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 250 && !condition(); i++)
+            {
+                Thread.Sleep(20);
+            }
+        }
+
         [Fact]
         public void AcceptsAllowedClientQueuesItsMessageAndClosesRefusedOne()
         {
@@ -23,41 +32,26 @@ namespace CompanionApp.Tests
                 using (FakeGame other = FakeGame.Connect(server.BoundPort, "127.0.0.1"))
                 {
                     allowed.SendText("{\"hello\":1}").Wait();
-                    for (int i = 0; i < 250 && (messages.Count == 0 || !refused.Closed); i++)
-                    {
-                        Thread.Sleep(20);
-                    }
+                    WaitFor(() => messages.Count > 0 && refused.Closed);
                     Assert.Equal("{\"hello\":1}", Encoding.UTF8.GetString((byte[])messages.Dequeue()));
                     Assert.True(refused.Closed);
                     Assert.False(allowed.Closed);
 
                     Assert.True(server.Broadcast("{\"to\":\"game\"}"));
-                    for (int i = 0; i < 250 && allowed.Received.IsEmpty; i++)
-                    {
-                        Thread.Sleep(20);
-                    }
+                    WaitFor(() => !allowed.Received.IsEmpty);
                     Assert.True(allowed.Received.TryDequeue(out var received));
                     Assert.Equal("game", (string)received["to"]);
 
                     other.SendText("{\"hello\":2}").Wait();
-                    for (int i = 0; i < 250 && messages.Count == 0; i++)
-                    {
-                        Thread.Sleep(20);
-                    }
+                    WaitFor(() => messages.Count > 0);
 
                     // A game that drops without a close frame is reported as closed too. The
                     // restart, on a new port, ends the other game's link, which leaves the list too.
                     int port = server.BoundPort;
                     allowed.Dispose();
-                    for (int i = 0; i < 250 && closed == null; i++)
-                    {
-                        Thread.Sleep(20);
-                    }
+                    WaitFor(() => closed != null);
                     Assert.StartsWith("127.0.0.1:", closed);
-                    for (int i = 0; i < 250 && (server.HasConnections || server.BoundPort == port); i++)
-                    {
-                        Thread.Sleep(20);
-                    }
+                    WaitFor(() => !server.HasConnections && server.BoundPort != port);
                     Assert.False(server.HasConnections);
                 }
             }
